@@ -25,20 +25,23 @@ namespace DataModelAbstraction
       add
       { 
         // If no reader context exists yet, monitoring waits for the database to report
-        // DbConnectionInitialized. Otherwise it starts at once on the current context.
+        // DbConnectionInitialized. Otherwise it starts on the current context, unless running.
         if (ReaderDataContext == null)
+        {
+          mDatabaseBL.PropertyChanged -= DatabaseBL_PropertyChanged;
           mDatabaseBL.PropertyChanged += DatabaseBL_PropertyChanged;
-        else
+        }
+        else if (mMonitorIsRunning == false)
           StartMonitor(ReaderDataContext);
       
         mPatientsChanged += value;
       }
       remove 
       {
-        // Removing any handler stops the monitor for the whole adapter.
-        StopMonitor();
-      
         mPatientsChanged -= value; 
+        // Removing the last handler stops the monitor.
+        if (mPatientsChanged == null)
+          StopMonitor();
       }
     }
 
@@ -235,6 +238,9 @@ namespace DataModelAbstraction
     {
       // After disposal, queries already handed out can no longer be enumerated, because they are
       // bound to this context.
+      StopMonitor();
+      if (mDatabaseBL != null)
+        mDatabaseBL.PropertyChanged -= DatabaseBL_PropertyChanged;
       if (ReaderDataContext != null)
         ReaderDataContext.Dispose();
     }
@@ -467,6 +473,7 @@ namespace DataModelAbstraction
         mNotification.OnChanged -= Notification_PatientsChanged;
         ImmediateNotificationRegister<IPatientDMA>.StopMonitor(mMonitoredDataContext);
         mMonitorIsRunning = false;
+        mMonitoredDataContext = null;
       }
     }
 

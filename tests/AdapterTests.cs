@@ -77,7 +77,7 @@ namespace DataModelAbstraction.Tests
     #region PatientsChanged
 
     [Fact]
-    public void PatientsChanged_IsRaisedUntilAHandlerIsRemoved()
+    public void PatientsChanged_IsRaisedOnceUntilTheLastHandlerIsRemoved()
     {
       var database = new DatabaseBL();
       string connection_string = NewDatabase(Rows);
@@ -86,23 +86,28 @@ namespace DataModelAbstraction.Tests
       var raised = new SemaphoreSlim(0);
       object sender = null;
       AddedEventArgs<IPatientDMA> args = null;
+      EventHandler<AddedEventArgs<IPatientDMA>> handler = (_sender, _args) => { sender = _sender; args = _args; raised.Release(); };
       EventHandler<AddedEventArgs<IPatientDMA>> other_handler = (_sender, _args) => { };
-      adapter.PatientsChanged += (_sender, _args) => { sender = _sender; args = _args; raised.Release(); };
+      adapter.PatientsChanged += handler;
       adapter.PatientsChanged += other_handler;
 
       Execute(connection_string, "INSERT INTO DbPatient VALUES (6, 'Eva Berg', 'E12');");
       Assert.True(raised.Wait(EventBound));
       Assert.Same(adapter, sender);
       Assert.Null(args);
+      Assert.False(raised.Wait(QuietBound));
 
       adapter.PatientsChanged -= other_handler;
-      while (raised.Wait(QuietBound)) { }
       Execute(connection_string, "INSERT INTO DbPatient VALUES (7, 'Finn Berg', 'F12');");
+      Assert.True(raised.Wait(EventBound));
+
+      adapter.PatientsChanged -= handler;
+      Execute(connection_string, "INSERT INTO DbPatient VALUES (8, 'Gus Berg', 'G12');");
       Assert.False(raised.Wait(QuietBound));
     }
 
     [Fact]
-    public void PatientsChanged_WaitsForTheConnection()
+    public void PatientsChanged_WaitsForTheConnectionEachTime()
     {
       var database = new DatabaseBL();
       string connection_string = NewDatabase(Rows);
@@ -112,7 +117,11 @@ namespace DataModelAbstraction.Tests
 
       database.InitializeDbConnection(connection_string);
       Execute(connection_string, "INSERT INTO DbPatient VALUES (6, 'Eva Berg', 'E12');");
+      Assert.True(raised.Wait(EventBound));
 
+      database.InitializeDbConnection(MissingFile);
+      database.InitializeDbConnection(connection_string);
+      Execute(connection_string, "INSERT INTO DbPatient VALUES (7, 'Finn Berg', 'F12');");
       Assert.True(raised.Wait(EventBound));
     }
 
@@ -121,7 +130,7 @@ namespace DataModelAbstraction.Tests
     {
       var database = new DatabaseBL();
 
-      database.InitializeDbConnection("Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "x.db"));
+      database.InitializeDbConnection(MissingFile);
 
       Assert.False(database.DbConnectionInitialized);
       Assert.Null(database.GetNewReaderDataContext());
@@ -139,6 +148,7 @@ namespace DataModelAbstraction.Tests
       "(4, 3, '2030-01-01'), (5, 4, '2022-01-01');";
 
     private static readonly string Schema = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "rtmedes_db.sql"));
+    private static readonly string MissingFile = "Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "x.db");
     private static readonly TimeSpan EventBound = TimeSpan.FromMinutes(3);
     private static readonly TimeSpan QuietBound = TimeSpan.FromSeconds(5);
 
