@@ -276,29 +276,29 @@ namespace DataModelAbstraction
       if (filtered_patients == null)
         return null;
 
-      IQueryable<IPatientDMA> o = null;
+      IQueryable<IPatientDMA> result = null;
       // A sort property other than these three leaves the result null. The same holds for an
       // unlisted direction in the sort helpers.
       switch (_sort_rule.PatientSortProperty)
       {
         case PatientSortProperty.Newest:
           {
-            o = GetNewestDateTimeSorted(filtered_patients, _sort_rule.SortDirection);
+            result = GetNewestDateTimeSorted(filtered_patients, _sort_rule.SortDirection);
             break;
           }
         case PatientSortProperty.Name:
           {
-            o = GetNameSorted(filtered_patients, _sort_rule.SortDirection);
+            result = GetNameSorted(filtered_patients, _sort_rule.SortDirection);
             break;
           }
         case PatientSortProperty.ID:
           {
-            o = GetIDSorted(filtered_patients, _sort_rule.SortDirection);
+            result = GetIDSorted(filtered_patients, _sort_rule.SortDirection);
             break;
           }
       }
 
-      return o;
+      return result;
     }
 
 
